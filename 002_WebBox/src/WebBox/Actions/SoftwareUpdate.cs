@@ -1,0 +1,255 @@
+using System;
+using System.IO;
+using MQNET;
+using MQNET.Controls;
+
+using PluginCore;
+using WebBox.Helpers;
+using ZipPackaging;
+
+namespace WebBox.Actions
+{
+    public class SoftwareUpdate
+    {
+        private static ParameterThread m_ParameterThread = null;
+        #region Field
+        public static bool IsOnSwUpdate = false;
+        public static int OnSwUnZipState = 0;   //0: idle, 1: running, 2: end
+        public static int OnSwUpgradeState = 0; //0: idle, 1: running, 2: end
+
+        public static string SwUpdateUzDir = string.Empty;
+        public static string SwUnZipResultStr = string.Empty;
+        public static string SwUpgradeResultStr = string.Empty;
+        public static string SwUpgradeOldVerStr = string.Empty;
+        #endregion
+
+        public static int Process_Unzip(object obj)
+        {
+
+            byte[] swZipBuf = obj as byte[];
+            int progCount = 0;
+            if (swZipBuf == null)
+                return 0;
+
+            DeleteTmpUnzipDirs();
+            string szExtactDir = String.Empty;
+            try
+            {
+                string szParentPath = Path.GetDirectoryName(PathHelper.DefaultWISERoot);//C:\
+                string szUzPath = "WISE_" + Path.GetFileNameWithoutExtension(DateTime.Now.ToString(@"yyyy\/MM\/dd_HH:mm:ss"));
+                szExtactDir = Path.Combine(szParentPath, szUzPath);
+                try
+                {
+
+                    if (File.Exists(szExtactDir))
+                        File.Delete(szExtactDir);
+                    if (Directory.Exists(szExtactDir))
+                    {
+                        progCount += 1;
+                        WISERuntime.MainForm.Instance.UpdateLastMsg("\r\nUpgrade " + progCount.ToString() + "%.\r\n");
+                        Directory.Delete(szExtactDir, true);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    progCount += 1;
+                    WISERuntime.MainForm.Instance.UpdateLastMsg("\r\nUpgrade " + progCount.ToString() + "%.\r\n");
+                    DebugHelper.WriteLn("Delete szExtractDir Fail, retry moving..." + ex.Message);
+                    DeleteDirFiles(szExtactDir);
+                    try { Directory.Move(szExtactDir, Path.Combine(szParentPath, DateTime.Now.ToString(@"yyyy\/MM\/dd_HH")));
+                    } catch { }
+                }
+
+                string szExtactWISEDir = PathHelper.DefaultWISERoot + @"\WISE";
+
+                try
+                {
+                    //Delete Folder.
+                    if (Directory.Exists(szExtactWISEDir))
+                    {
+                        progCount += 1;
+                        WISERuntime.MainForm.Instance.UpdateLastMsg("\r\nUpgrade " + progCount.ToString() + "%.\r\n");
+                        Directory.Delete(szExtactWISEDir, true);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    progCount += 1;
+                    WISERuntime.MainForm.Instance.UpdateLastMsg("\r\nUpgrade " + progCount.ToString() + "%.\r\n");
+                    DebugHelper.WriteLn("Delete szExtractWISEDir Fail, retry moving..." + ex.Message);
+                    DeleteDirFiles(szExtactWISEDir);
+                    try
+                    {
+                        string szMoveTo = Path.Combine(szParentPath, DateTime.Now.ToString(@"yyyy\/MM\/dd_HH:mm:ss"));
+                        Directory.Move(szExtactWISEDir, szMoveTo);
+                    }
+                    catch { }
+                }
+
+                progCount += 1;
+                WISERuntime.MainForm.Instance.UpdateLastMsg("\r\nUpgrade " + progCount.ToString() + "%.\r\n");
+
+                ZipExtractor.InitProgress(progCount, 100 - progCount);
+                int zipRet = ZipExtractor.ExtractZipPackage(swZipBuf, szExtactDir, ZipExtractor.StatusMessage);
+                if (zipRet != 1)
+                {
+                    SwUnZipResultStr = "UnZip new package Fail.";
+                    SwUpdateUzDir = string.Empty;
+
+                    if (Directory.Exists(szExtactDir))
+                        Directory.Delete(szExtactDir, true);
+                }
+                else
+                {
+
+                    SwUnZipResultStr = "UnZip new package OK.";
+                    SwUpdateUzDir = szExtactDir;
+
+                    WISERuntime.MainForm.Instance.UpdateLastMsg("\r\nPress button \"Apply\" to upgrade device.");
+                }
+            }
+            catch
+            {
+                SwUnZipResultStr = "UnZip new package Fail.";
+                SwUpdateUzDir = string.Empty;
+                if (Directory.Exists(szExtactDir))
+                    Directory.Delete(szExtactDir, true);
+                return -1;
+            }
+
+            OnSwUnZipState = 2;
+            IsOnSwUpdate = false;
+
+            return SwUnZipResultStr == "UnZip new package OK." ? 1 : -1;
+        }
+
+        public static void DeleteTmpZipFiles()
+        {
+            try
+            {
+                if (Directory.Exists(PathHelper.SDPath))
+                {
+                    string[] files = Directory.GetFiles(PathHelper.SDPath, "SwPack_*.zip");
+                    if (files.Length > 0)
+                    {
+                        foreach (string file in files)
+                        {
+                            try
+                            {
+                                File.Delete(file);
+                            }
+                            catch { }
+                        }
+                    }
+                }
+            }
+            catch { }
+        }
+
+        public static void DeleteTmpUnzipDirs()
+        {
+            try
+            {
+                string szParentPath = Path.GetDirectoryName(PathHelper.DefaultWISERoot);//C:\
+                if (Directory.Exists(szParentPath))
+                {
+                    string[] dirs = Directory.GetDirectories(szParentPath, "WISE_*");
+                    if (dirs.Length > 0)
+                    {
+                        foreach (string dir in dirs)
+                        {
+                            try
+                            {
+                                string szSubDir = Path.Combine(dir, "WISE");
+                                if (Directory.Exists(szSubDir))
+                                    Directory.Delete(szSubDir, true);
+
+                                string[] files = Directory.GetFiles(dir, "*.*");
+                                if (files.Length <= 0)
+                                    Directory.Delete(dir, true);
+                            }
+                            catch { }
+                        }
+                    }
+                }
+            }
+            catch { }
+        }
+
+        public static void DeleteDirFiles(string dirPath)
+        {
+            try
+            {
+                if (Directory.Exists(dirPath))
+                {
+                    string[] files = Directory.GetFiles(dirPath, "*.*");
+                    if (files.Length > 0)
+                    {
+                        foreach (string file in files)
+                        {
+                            try
+                            {
+                                File.Delete(file);
+                            }
+                            catch { }
+                        }
+                    }
+
+                    string[] dirs = Directory.GetDirectories(dirPath, "*.*");
+                    if (dirs.Length > 0)
+                    {
+                        foreach (string dir in dirs)
+                        {
+                            try
+                            {
+                                DeleteDirFiles(dir);
+                            }
+                            catch { }
+                        }
+                    }
+
+                    Directory.Delete(dirPath);
+                }
+            }
+            catch { }
+        }
+
+        //Copy all files and subdirectories, counting the copied files.
+        public static void CopyDirectoryWithCount(string srcDir, string dstDir, ref int count)
+        {
+            if (!Directory.Exists(srcDir) || srcDir.ToLower() == dstDir.ToLower())
+                return;
+
+            if (!Directory.Exists(dstDir))
+                Directory.CreateDirectory(dstDir);
+
+            string[] files = Directory.GetFiles(srcDir, "*.*");
+            if (files.Length > 0)
+            {
+                foreach (string file in files)
+                {
+                    string fName = Path.GetFileName(file);
+                    string dstFile = Path.Combine(dstDir, fName);
+                    File.Copy(file, dstFile, true);
+
+                    count += 1;
+                }
+            }
+
+            string[] dirs = Directory.GetDirectories(srcDir);
+            if (dirs.Length > 0)
+            {
+                foreach (string dir in dirs)
+                {
+                    string dName = Path.GetFileName(dir);
+                    string dstSubDir = Path.Combine(dstDir, dName);
+
+                    if (!Directory.Exists(dstSubDir))
+                        Directory.CreateDirectory(dstSubDir);
+
+                    CopyDirectoryWithCount(dir, dstSubDir, ref count);
+                }
+            }
+        }
+    }
+}
