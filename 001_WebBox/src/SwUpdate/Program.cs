@@ -102,8 +102,8 @@ namespace SwUpdate
                         Process process = new Process();
                         // After a successful swap this folder holds the new version; after a
                         // failed one, it holds the restored old version.
-                        process.StartInfo.WorkingDirectory = PathHelper.WebBoxRootPath;
-                        process.StartInfo.FileName = System.IO.Path.Combine(PathHelper.WebBoxRootPath, BaseHelper.WebBoxApiFileName);
+                        process.StartInfo.WorkingDirectory = PathHelper.DefaultWISERoot;
+                        process.StartInfo.FileName = System.IO.Path.Combine(PathHelper.DefaultWISERoot, BaseHelper.WebBoxApiFileName);
                         // With OldVerStr "V" and result 200 the argument is
                         // "-Successfully_Upgrade_OldVer@V". Any other result gives
                         // "-Fail_Upgrade_OldVer@V".
@@ -162,12 +162,12 @@ namespace SwUpdate
                     {
                         int startPos = arg.IndexOf(@"UZ_DirPath=");
                         // Commas are stripped and doubled backslashes collapsed to single ones.
-                        uzDirPath = arg.Substring(startPos + 5).Replace(@",", "").Replace(@"\\", @"\");
+                        uzDirPath = arg.Substring(startPos + 11).Replace(@",", "").Replace(@"\\", @"\");
                     }
                     else if (arg.IndexOf(@"OldVerStr=") >= 0)
                     {
                         int startPos = arg.IndexOf(@"OldVerStr=");
-                        WebBoxOldVerStr = arg.Substring(startPos + 5).Replace(@",", "").Replace(@"\\", @"\");
+                        WebBoxOldVerStr = arg.Substring(startPos + 10).Replace(@",", "").Replace(@"\\", @"\");
                     }
                     else if (arg.ToLower().IndexOf(@"-exceptionrestart") >= 0 ||
                             arg.ToLower().IndexOf(@"-exception_restart") >= 0)
@@ -201,7 +201,7 @@ namespace SwUpdate
                     else if (arg.ToLower().IndexOf(@"-prockillbypid=") >= 0)
                     {
                         int startPos = arg.ToLower().IndexOf(@"-prockillbypid=");
-                        string pidStr = arg.Substring(startPos + 9);
+                        string pidStr = arg.Substring(startPos + 15);
                         ProcessKill_byPid(pidStr);
                         isNeedStartPMMS_notOnlyQueryCmd = false;
                         return;
@@ -209,7 +209,7 @@ namespace SwUpdate
                     else if (arg.ToLower().IndexOf(@"-prockillbynum=") >= 0)
                     {
                         int startPos = arg.ToLower().IndexOf(@"-prockillbynum=");
-                        string numStr = arg.Substring(startPos + 13);
+                        string numStr = arg.Substring(startPos + 15);
                         ProcessKill(numStr);
                         isNeedStartPMMS_notOnlyQueryCmd = false;
                         return;
@@ -223,7 +223,7 @@ namespace SwUpdate
                     else if (arg.ToLower().IndexOf(@"-q=") >= 0)
                     {
                         int startPos = arg.ToLower().IndexOf(@"-q=");
-                        string numStr = arg.Substring(startPos + 5);
+                        string numStr = arg.Substring(startPos + 3);
                         QueryCpuUsage(numStr);
                         isNeedStartPMMS_notOnlyQueryCmd = false;
                         return;
@@ -278,7 +278,7 @@ namespace SwUpdate
                 @"\Storage Card"
                      };
 
-            string AssemblyName = Path.Combine(PathHelper.WebBoxRootPath, BaseHelper.WebBoxApiFileName);
+            string AssemblyName = Path.Combine(PathHelper.DefaultWISERoot, BaseHelper.WebBoxApiFileName);
             if (File.Exists(AssemblyName))
             {
                 invokeResult = InvokeMethodSlow(AssemblyName, @"SD_Helper", @"SdMountLog_File", null);
@@ -297,14 +297,14 @@ namespace SwUpdate
         }
 
         /// <summary>
-        /// Same calls as MountSD, except the last one gets no argument. A missing assembly throws
-        /// the same way.
+        /// Same calls as MountSD, except the last one gets a null path, back to the default root. A
+        /// missing assembly throws the same way.
         /// </summary>
         private static void UnmountSD()
         {
             object invokeResult;
 
-            string AssemblyName = Path.Combine(PathHelper.WebBoxRootPath, BaseHelper.WebBoxApiFileName);
+            string AssemblyName = Path.Combine(PathHelper.DefaultWISERoot, BaseHelper.WebBoxApiFileName);
             if (File.Exists(AssemblyName))
             {
                 invokeResult = InvokeMethodSlow(AssemblyName, @"SD_Helper", @"SdMountLog_File", null);
@@ -313,7 +313,7 @@ namespace SwUpdate
                 invokeResult = InvokeMethodSlow(AssemblyName, @"SD_Helper", @"CF_to_SD_Disk", null);
                 Console.WriteLine(@"CF_to_SD_Disk     ---> {0}", ((bool)invokeResult ? @"成功" : @"失敗"));
 
-                invokeResult = InvokeMethodSlow(AssemblyName, @"SD_Helper", @"ProfileRootPath_Change_to_SD", null);
+                invokeResult = InvokeMethodSlow(AssemblyName, @"SD_Helper", @"ProfileRootPath_Change_to_SD", new object[] { null });
                 Console.WriteLine(@"ProfileRootPath_Change_to_SD       ---> {0}", ((bool)invokeResult ? @"成功" : @"失敗"));
             }
             else
@@ -468,7 +468,7 @@ namespace SwUpdate
         #region -- Reboot WinCE
         private static void RebootWinCE()
         {
-            string AssemblyName = Path.Combine(PathHelper.WebBoxRootPath, BaseHelper.WebBoxApiFileName);
+            string AssemblyName = Path.Combine(PathHelper.DefaultWISERoot, BaseHelper.WebBoxApiFileName);
             if (File.Exists(AssemblyName))
             {
                 InvokeMethodSlow(AssemblyName, @"DeviceHelper", @"Reboot", null);
@@ -590,7 +590,7 @@ namespace SwUpdate
 
             //=== +++ === 開始進行資料更新 === +++ ============
             howstep++;
-            string oldWebBoxRoot = PathHelper.WebBoxRootPath + "_old";
+            string oldWebBoxRoot = PathHelper.DefaultWISERoot + "_old";
             try   //try
             {
                 // The web server is stopped before any folder is moved. The finally below restarts
@@ -599,7 +599,7 @@ namespace SwUpdate
                 HttpdHelper.RunHttpd(false);
 
                 howstep++;
-                if (Directory.Exists(PathHelper.WebBoxRootPath))
+                if (Directory.Exists(PathHelper.DefaultWISERoot))
                 {
                     #region -- 刪除 oldWebBoxRoot --
                     if (Directory.Exists(oldWebBoxRoot))
@@ -617,7 +617,7 @@ namespace SwUpdate
                             DeleteDirFiles(oldWebBoxRoot);
                             try
                             {
-                                string rootdir = Path.GetDirectoryName(PathHelper.WebBoxRootPath);
+                                string rootdir = Path.GetDirectoryName(PathHelper.DefaultWISERoot);
                                 string backupPath = Path.Combine(rootdir, DateTime.Now.ToString("yyyyMMddHHmmss"));
                                 Directory.Move(oldWebBoxRoot, backupPath);
                             }
@@ -632,12 +632,12 @@ namespace SwUpdate
                         // folder.
                         if (!Directory.Exists(oldWebBoxRoot))
                         {
-                            Directory.Move(PathHelper.WebBoxRootPath, oldWebBoxRoot);
+                            Directory.Move(PathHelper.DefaultWISERoot, oldWebBoxRoot);
                         }
                         else
                         {
                             string renameOldWebBoxRoot = oldWebBoxRoot + DateTime.Now.ToString("yyyyMMddHHmmss");
-                            Directory.Move(PathHelper.WebBoxRootPath, renameOldWebBoxRoot);
+                            Directory.Move(PathHelper.DefaultWISERoot, renameOldWebBoxRoot);
                             oldWebBoxRoot = renameOldWebBoxRoot;
                         }
                     }
@@ -645,7 +645,7 @@ namespace SwUpdate
 
                     // The move failed silently. The update stops here with the old version still
                     // live.
-                    if (Directory.Exists(PathHelper.WebBoxRootPath))
+                    if (Directory.Exists(PathHelper.DefaultWISERoot))
                     {
                         return howstep;
                     }
@@ -656,12 +656,12 @@ namespace SwUpdate
                 {
                     // Directory.Move renames the folder, which needs source and target on the same
                     // volume.
-                    Directory.Move(uzWebBoxRoot, PathHelper.WebBoxRootPath);
+                    Directory.Move(uzWebBoxRoot, PathHelper.DefaultWISERoot);
                 }
                 // Roll back to the backup if the update could not be put in place.
-                if (!Directory.Exists(PathHelper.WebBoxRootPath))
+                if (!Directory.Exists(PathHelper.DefaultWISERoot))
                 {
-                    Directory.Move(oldWebBoxRoot, PathHelper.WebBoxRootPath);
+                    Directory.Move(oldWebBoxRoot, PathHelper.DefaultWISERoot);
                     return howstep;
                 }
 
@@ -675,9 +675,9 @@ namespace SwUpdate
             catch (Exception)
             {
                 // Restores the backup only when the live folder is missing.
-                if (!Directory.Exists(PathHelper.WebBoxRootPath))
+                if (!Directory.Exists(PathHelper.DefaultWISERoot))
                 {
-                    Directory.Move(oldWebBoxRoot, PathHelper.WebBoxRootPath);
+                    Directory.Move(oldWebBoxRoot, PathHelper.DefaultWISERoot);
                 }
                 return howstep;
             }

@@ -1059,9 +1059,9 @@ namespace WISERuntime
                 Stream stream = GetFile_Stream(Resources.FNAME_WISEWatchDog);
                 if (stream != null)
                 {
-                    // The resource stream is assumed to be a MemoryStream. GetBuffer may be longer
+                    // The resource stream is copied into a MemoryStream. GetBuffer may be longer
                     // than the data, so only Length bytes are written.
-                    MemoryStream memoryStream = stream as MemoryStream;
+                    MemoryStream memoryStream = new MemoryStream(); stream.CopyTo(memoryStream);
                     int streamLength = (int)memoryStream.Length;
                     byte[] bs = memoryStream.GetBuffer();
 

@@ -100,7 +100,7 @@ namespace ZipPackaging
             try
             {
                 pro_cur = 0;
-                zipfile = Ionic.Zip.ZipFile.Read(buf);
+                zipfile = Ionic.Zip.ZipFile.Read(new MemoryStream(buf));
                 if (zipfile != null)
                 {
                     bool sytemlose = false,

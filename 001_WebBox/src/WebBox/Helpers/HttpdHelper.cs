@@ -126,6 +126,35 @@ namespace WebBox.Helpers
         }
 
         /// <summary>
+        /// Points the web server's root, the virtual root "/", at the given folder.
+        /// </summary>
+        public static bool SetRootDefaultValue(string rootPath)
+        {
+            try
+            {
+                Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\Comm\HTTPD\VROOTS", "/", rootPath);
+                return true;
+            }
+            catch (Exception)
+            {
+            }
+            return false;
+        }
+
+        public static bool SetHttpdPort(int port)
+        {
+            try
+            {
+                Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\Comm\HTTPD", "Port", port);
+                return true;
+            }
+            catch (Exception)
+            {
+            }
+            return false;
+        }
+
+        /// <summary>
         /// Runs SwitchHttpd.exe, then uses IA_USE_HTTPD as the result: 1 means enabled, 0 disabled,
         /// -1 absent. The value goes through int.Parse, so a non-numeric value throws out of this
         /// method.

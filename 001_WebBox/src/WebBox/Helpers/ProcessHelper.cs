@@ -288,5 +288,13 @@ namespace WebBox.Helpers
             else
                 throw new Exception("Unable to get the current processes");
         }
+
+        /// <summary>
+        /// The current processes whose name is the given one, compared without regard to case.
+        /// </summary>
+        public static ProcessHelper[] GetProcesses(string name)
+        {
+            return Array.FindAll(GetProcesses(), p => string.Compare(p.ProcessName, name, true) == 0);
+        }
     }
 }

@@ -21,7 +21,7 @@ namespace WebBox.Helpers
             {
                 System.Reflection.Assembly assem = System.Reflection.Assembly.GetExecutingAssembly(); 
                 string dic = assem.GetName().CodeBase;
-                return Path.GetDirectoryName(dic);
+                return Path.GetDirectoryName(new System.Uri(dic).LocalPath);
             }
         }
         #endregion
@@ -48,6 +48,8 @@ namespace WebBox.Helpers
         public static string DefaultWISEAP = @"\wwwroot\cgi-bin\WISEProd.exe";
 	  public static string WISEWatchDogAP =@"\wwwroot\cgi-bin\WISEWatchDog.exe";
         public static string WISEWatchDogName = @"WISE-52xx_WS";
+        // The word that starts an autostart line in the file at DefaultAutoInitPath.
+        public static string AP_KeyName = @"AP";
         #endregion
     }
 }

@@ -209,12 +209,12 @@ namespace WebBox.Helpers
         {
             if (hMutex == IntPtr.Zero)
             {
-                hMutex = NativeMethods.ServiceManager.CreateEvent(IntPtr.Zero, false, false, _ProcessMutex);
+                hMutex = PMCWatchDog.EventHelper.CreateEvent(IntPtr.Zero, false, false, _ProcessMutex);
             }
             if (hMutex != IntPtr.Zero)
             {
-                NativeMethods.ServiceManager.EventModify(hMutex, NativeMethods.ServiceManager.EventFlags.Set);
-                NativeMethods.ServiceManager.EventModify(hMutex, NativeMethods.ServiceManager.EventFlags.Reset);
+                PMCWatchDog.EventHelper.EventModify(hMutex, PMCWatchDog.EventHelper.EVENTType.SET);
+                PMCWatchDog.EventHelper.EventModify(hMutex, PMCWatchDog.EventHelper.EVENTType.RESET);
             }
 
         }

@@ -9,6 +9,20 @@ namespace WebBox.Helpers
 {
     public static class RegHelper
     {
+        // The hive prefix that callers strip before Registry.LocalMachine.OpenSubKey.
+        public const string RegKeyPrefix = @"HKEY_LOCAL_MACHINE\";
+        public const string MIB2SysRoot = RegKeyPrefix + @"Services\SNMP\MIB2\System";
+        public const string SnmpEntPOID = "EntPOID";
+        public const string SnmpRfcOptions = RegKeyPrefix + @"Services\SNMP\RfcOptions";
+        public const string SnmpConfigurationFiles = RegKeyPrefix + @"Services\SNMP\ConfigurationFiles";
+        public const string SnmpParameters = RegKeyPrefix + @"Services\SNMP\Parameters";
+        public const string SnmpExtensionsRoot = SnmpParameters + @"\Extensions";
+        public const string SnmpExtensionsWebVisu = RegKeyPrefix + @"Services\SNMP\extensions.WEBVISU";
+        // The WEBVISU key path without the hive prefix, as the Extensions list holds it.
+        public const string SnmpExtensionsWebVisuIndex = @"Services\SNMP\extensions.WEBVISU";
+        public const string SnmpExtensionsPev = RegKeyPrefix + @"Services\SNMP\extensions.PEVSDK";
+        public const string PathName = "Pathname";
+
         static public string GetValue(string regKeyName, string regItemName, string defaultValue)
         {
             try
