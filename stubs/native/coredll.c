@@ -10,6 +10,7 @@
 #include <dirent.h>
 #include <errno.h>
 #include <fcntl.h>
+#include <linux/futex.h>
 #include <pthread.h>
 #include <signal.h>
 #include <stdint.h>
@@ -18,6 +19,7 @@
 #include <string.h>
 #include <sys/mman.h>
 #include <sys/stat.h>
+#include <sys/syscall.h>
 #include <time.h>
 #include <unistd.h>
 
@@ -34,8 +36,6 @@ typedef struct {
     int magic;
     int manual;
     int signaled;
-    pthread_mutex_t m;
-    pthread_cond_t c;
 } event_t;
 
 typedef struct {
@@ -46,7 +46,7 @@ typedef struct {
 typedef struct {
     int type;
     event_t *ev;
-    char name[64];
+    char name[300];
     size_t size;
     proc_t *procs;
     int nprocs, cursor, pid;
@@ -275,22 +275,13 @@ int TerminateProcess(intptr_t h, uint32_t code)
 intptr_t FindWindow(intptr_t cls, const char *title) { (void)cls; (void)title; return 0; }
 int SendMessage(intptr_t hwnd, uint32_t msg, int wp, int lp) { (void)hwnd; (void)msg; (void)wp; (void)lp; return 0; }
 
-/* ---- named events, in shared memory so that they work between processes ---- */
+/* ---- named events, in shared memory so that they work between processes; waiters sleep on a
+ * futex, which keeps no state of theirs, so a process that dies while waiting leaves nothing behind ---- */
 
 #define EV_MAGIC 0x45564e54
 
 static void init_event(event_t *e, int manual, int initial)
 {
-    pthread_mutexattr_t ma;
-    pthread_condattr_t ca;
-    pthread_mutexattr_init(&ma);
-    pthread_mutexattr_setpshared(&ma, PTHREAD_PROCESS_SHARED);
-    pthread_mutexattr_setrobust(&ma, PTHREAD_MUTEX_ROBUST);
-    pthread_mutex_init(&e->m, &ma);
-    pthread_condattr_init(&ca);
-    pthread_condattr_setpshared(&ca, PTHREAD_PROCESS_SHARED);
-    pthread_condattr_setclock(&ca, CLOCK_MONOTONIC);
-    pthread_cond_init(&e->c, &ca);
     e->manual = manual;
     e->signaled = initial;
     __atomic_store_n(&e->magic, EV_MAGIC, __ATOMIC_RELEASE);
@@ -326,21 +317,17 @@ intptr_t CreateEvent(intptr_t attrs, int manual, int initial, const char *name)
     return h;
 }
 
-static void lock_event(event_t *e)
-{
-    if (pthread_mutex_lock(&e->m) == EOWNERDEAD) pthread_mutex_consistent(&e->m);
-}
-
 /* func: 1 pulse, 2 reset, 3 set */
 int EventModify(intptr_t h, int func)
 {
     handle_t *he = get(h, H_EVENT);
     if (!he) return 0;
     event_t *e = he->ev;
-    lock_event(e);
-    if (func == 3 || func == 1) { e->signaled = 1; pthread_cond_broadcast(&e->c); }
-    if (func == 2 || func == 1) e->signaled = 0;
-    pthread_mutex_unlock(&e->m);
+    if (func == 3 || func == 1) {
+        __atomic_store_n(&e->signaled, 1, __ATOMIC_SEQ_CST);
+        syscall(SYS_futex, &e->signaled, FUTEX_WAKE, INT32_MAX, NULL, NULL, 0);
+    }
+    if (func == 2 || func == 1) __atomic_store_n(&e->signaled, 0, __ATOMIC_SEQ_CST);
     return 1;
 }
 
@@ -349,20 +336,27 @@ uint32_t WaitForSingleObject(intptr_t h, uint32_t ms)
     handle_t *he = get(h, H_EVENT);
     if (!he) return WAIT_FAILED;
     event_t *e = he->ev;
-    struct timespec until;
+    struct timespec now, until;
     clock_gettime(CLOCK_MONOTONIC, &until);
     until.tv_sec += ms / 1000;
     until.tv_nsec += (long)(ms % 1000) * 1000000L;
     if (until.tv_nsec >= 1000000000L) { until.tv_sec++; until.tv_nsec -= 1000000000L; }
-    lock_event(e);
-    while (!e->signaled) {
-        int r = ms == INFINITE_MS ? pthread_cond_wait(&e->c, &e->m) : pthread_cond_timedwait(&e->c, &e->m, &until);
-        if (r == EOWNERDEAD) pthread_mutex_consistent(&e->m);
-        else if (r == ETIMEDOUT && !e->signaled) { pthread_mutex_unlock(&e->m); return WAIT_TIMEOUT; }
+    for (;;) {
+        int one = 1;
+        if (e->manual ? __atomic_load_n(&e->signaled, __ATOMIC_SEQ_CST) == 1
+                      : __atomic_compare_exchange_n(&e->signaled, &one, 0, 0, __ATOMIC_SEQ_CST, __ATOMIC_SEQ_CST))
+            return WAIT_OBJECT_0;
+        struct timespec left, *timeout = NULL;
+        if (ms != INFINITE_MS) {
+            clock_gettime(CLOCK_MONOTONIC, &now);
+            left.tv_sec = until.tv_sec - now.tv_sec;
+            left.tv_nsec = until.tv_nsec - now.tv_nsec;
+            if (left.tv_nsec < 0) { left.tv_sec--; left.tv_nsec += 1000000000L; }
+            if (left.tv_sec < 0) return WAIT_TIMEOUT;
+            timeout = &left;
+        }
+        syscall(SYS_futex, &e->signaled, FUTEX_WAIT, 0, timeout, NULL, 0);
     }
-    if (!e->manual) e->signaled = 0;
-    pthread_mutex_unlock(&e->m);
-    return WAIT_OBJECT_0;
 }
 
 /* ---- named memory mappings ---- */
