@@ -100,17 +100,22 @@ namespace WebBox.Helpers
             return defaultValue;
         }
 
-        private static bool SetRegValue(string regItemName, object value)
+        private static bool SetRegValue(string regKeyName, string regItemName, object value)
         {
             try
             {
-                Microsoft.Win32.Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\INTERMEC\\INC", regItemName, value);
+                Microsoft.Win32.Registry.SetValue(regKeyName, regItemName, value);
                 return true;
             }
             catch (Exception)
             {
             }
             return false;
+        }
+
+        private static bool SetRegValue(string regItemName, object value)
+        {
+            return SetRegValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\INTERMEC\\INC", regItemName, value);
         }
 
         /// <summary>
@@ -130,28 +135,12 @@ namespace WebBox.Helpers
         /// </summary>
         public static bool SetRootDefaultValue(string rootPath)
         {
-            try
-            {
-                Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\Comm\HTTPD\VROOTS", "/", rootPath);
-                return true;
-            }
-            catch (Exception)
-            {
-            }
-            return false;
+            return SetRegValue(@"HKEY_LOCAL_MACHINE\Comm\HTTPD\VROOTS", "/", rootPath);
         }
 
         public static bool SetHttpdPort(int port)
         {
-            try
-            {
-                Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\Comm\HTTPD", "Port", port);
-                return true;
-            }
-            catch (Exception)
-            {
-            }
-            return false;
+            return SetRegValue(@"HKEY_LOCAL_MACHINE\Comm\HTTPD", "Port", port);
         }
 
         /// <summary>
