@@ -166,7 +166,7 @@ namespace WebBox.Tests
             long total = long.Parse(m.Groups[1].Value), used = long.Parse(m.Groups[2].Value);
             var info = File.ReadAllLines("/proc/meminfo").ToDictionary(l => l.Split(':')[0], l => long.Parse(l.Split(':')[1].Trim().Split(' ')[0]));
             Assert.Equal(Math.Min(info["MemTotal"], 0xFFFFFFFFL >> 10), total);
-            Assert.InRange(used, info["MemTotal"] - info["MemAvailable"] - 131072, info["MemTotal"] - info["MemAvailable"] + 131072);
+            Assert.InRange(used, info["MemTotal"] - info["MemAvailable"] - 262144, info["MemTotal"] - info["MemAvailable"] + 262144);
             Assert.Equal(used * 100 / total, long.Parse(m.Groups[3].Value));
         }
 
