@@ -8,8 +8,8 @@ namespace PMCWatchDog
     /// </summary>
     public static class MemMappedFile
     {
-        public const string MappingName = "PMCWatchDog_CpuUsage";
-        public const int MappingSize = 256;
+        private const string MappingName = "PMCWatchDog_CpuUsage";
+        private const int MappingSize = 256;
 
         private static IntPtr hMapping = IntPtr.Zero;
         private static IntPtr pView = IntPtr.Zero;
