@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Ionic.Zip;
 using Microsoft.Win32;
+using WebBox.Actions;
 using WebBox.Helpers;
 using WISERuntime;
 using Xunit;
@@ -182,6 +183,9 @@ namespace WebBox.Tests
         public void StartInstallsThePackageThroughEveryStep()
         {
             Package("WISE-5231_v1203.zip", "WISE-5231", "v1203");
+            // The agent library is already registered in the SNMP extension list.
+            Registry.SetValue(@"HKEY_LOCAL_MACHINE\Services\SNMP\Parameters\Extensions", "1", @"Services\SNMP\extensions.PEVSDK");
+            Registry.SetValue(@"HKEY_LOCAL_MACHINE\Services\SNMP\extensions.PEVSDK", "Pathname", WISEDiscovery.SnmpAgentDllPath);
             OnWindow(form =>
             {
                 Control<Button>(form, "Button_Start").PerformClick();
@@ -202,6 +206,7 @@ namespace WebBox.Tests
             Assert.Equal("WISE", Reg("Ident", "Description"));
             Assert.Equal("wdfmgr.exe", Reg(@"System\CurrentControlSet\Control\Watchdog", "ImagePath"));
             Assert.Equal(WISEDiscovery.SnmpAgentDllPath, Reg(@"Services\SNMP\extensions.PEVSDK", "Pathname"));
+            Assert.Equal(@"Services\SNMP\extensions.PEVSDK", Reg(@"Services\SNMP\Parameters\Extensions", "1"));
             Assert.Equal("1.3.6.1.4.1.34321.30.5200", Reg(@"Services\SNMP\MIB2\System", "EntPOID"));
 
             Assert.Equal(File.ReadAllBytes(Path.Combine(Device.Out, "SwUpdate.exe")), File.ReadAllBytes(PathHelper.SwUpdateAP));
@@ -250,6 +255,39 @@ namespace WebBox.Tests
                 Assert.False(Directory.Exists(Path.Combine(dir, "unzipped")));
                 Assert.Equal(-1, extract(Package("WISE-5231_v1301.zip", "WISE-5234")));
             });
+        }
+
+        [Fact]
+        public void UnzipAndSwapEndCleanlyOnTheirOtherPaths()
+        {
+            // Without the window the progress report throws: the unzip fails and is no longer
+            // marked as running.
+            string package = Package("WISE-5231_v1203.zip", "WISE-5231");
+            MainForm.Instance = null;
+            SoftwareUpdate.IsOnSwUpdate = true;
+            SoftwareUpdate.OnSwUnZipState = 1;
+            Assert.Equal(-1, SoftwareUpdate.Process_Unzip(File.ReadAllBytes(package)));
+            Assert.False(SoftwareUpdate.IsOnSwUpdate);
+            Assert.Equal(2, SoftwareUpdate.OnSwUnZipState);
+
+            string update = Path.Combine(dir, "update");
+            Action unpack = () =>
+            {
+                Directory.CreateDirectory(Path.Combine(update, "cgi-bin"));
+                File.Copy(Path.Combine(Device.Out, "WISEProd.exe"), Path.Combine(update, "WISEProd.exe"));
+            };
+            // An update folder given with a trailing separator is swapped in as without one.
+            unpack();
+            Assert.Equal(200, SwUpdate.UpgradeProc.UpgradeProcess(update + "/", false));
+            Assert.True(File.Exists(PathHelper.DefaultWISEAP));
+            Assert.False(Directory.Exists(update));
+
+            // A first install whose live folder cannot be made has no backup to restore: it
+            // returns the step it reached.
+            unpack();
+            PathHelper.DefaultWISERoot = Path.Combine(dir, "missing", "cgi-bin");
+            Assert.Equal(4, SwUpdate.UpgradeProc.UpgradeProcess(update, false));
+            Assert.True(File.Exists(Path.Combine(update, "WISEProd.exe")));
         }
 
         [Fact]

@@ -177,7 +177,7 @@ namespace PacDevice
                     if (currentTicks != null)
                     {
                         byte[] cpuDateByte = System.Text.Encoding.Default.GetBytes(currentTicks);
-                        Array.Copy(cpuDateByte, 0, buffer, addr, cpuDateByte.Length);
+                        Array.Copy(cpuDateByte, 0, buffer, addr, Math.Min(cpuDateByte.Length, 16));
                     }
                     addr += 16;
                     addr += 19;
@@ -185,14 +185,15 @@ namespace PacDevice
                     addr += 300;
                     addr += 100;
                     PacEnableEEPROM(true);
-                    WriteMemory(0x315A, buffer, addr, 1);
+                    ret = WriteMemory(0x315A, buffer, addr, 1);
                     var clearInfo = new byte[400];
                     Array.Clear(clearInfo, 0, 400);
-                    WriteMemory(0x3600, clearInfo, 400, 1);
+                    ret = WriteMemory(0x3600, clearInfo, 400, 1) && ret;
                     PacEnableEEPROM(false);
                 }
             }
             catch (Exception ex){                 
+                PacEnableEEPROM(false);
                 ret = false;
             }
             return ret;

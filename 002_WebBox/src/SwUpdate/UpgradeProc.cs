@@ -133,16 +133,16 @@ namespace SwUpdate
                             }
                         }
                     }
-                    catch (Exception ex) { Console.WriteLine(@"Backup Info Files Error: ", ex.ToString()); }
+                    catch (Exception ex) { Console.WriteLine(@"Backup Info Files Error: {0}", ex.ToString()); }
                 }
                 #endregion
                 process++;
-                if (uzDirPath != zipDirPath)
+                if (uzDirPath != zipDirPath && Directory.Exists(uzDirPath))
                     Directory.Delete(uzDirPath);
             }
             catch (Exception ex)
             {
-                if (!Directory.Exists(PathHelper.DefaultWISERoot))
+                if (!Directory.Exists(PathHelper.DefaultWISERoot) && Directory.Exists(old_wise_root))
                 {
                     Directory.Move(old_wise_root, PathHelper.DefaultWISERoot);
                 }
@@ -201,7 +201,7 @@ namespace SwUpdate
             {
                 if (Directory.Exists(dirPath))
                 {
-                    string[] files = Directory.GetFiles(dirPath, "*.*");
+                    string[] files = Directory.GetFileSystemEntries(dirPath);
                     if (files.Length > 0)
                     {
                         foreach (string file in files)

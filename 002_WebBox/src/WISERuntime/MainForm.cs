@@ -274,11 +274,11 @@ namespace WISERuntime
                             {
                                 // The text after the key up to the first dot is read as the
                                 // version number. Example: with key "_v" and file "x_v1203.zip",
-                                // "1203" becomes 1.203. A file whose remainder doesn't start with
-                                // digits makes Convert throw, and the whole scan ends in the catch
-                                // below.
+                                // "1203" becomes 1.203. A file whose remainder isn't a number
+                                // counts as version 0.
                                 string strVersion = file.Name.Substring(index + firmwareKey.Length);
-                                int intVersion =  Convert.ToInt32(strVersion.Split('.')[0]);
+                                int intVersion;
+                                int.TryParse(strVersion.Split('.')[0], out intVersion);
                                 float fVersion = 0;
                                 // Numbers of four or more digits are scaled by 1000, shorter ones
                                 // by 100. So 1203 becomes 1.203 and 125 becomes 1.25. That means
@@ -547,7 +547,9 @@ namespace WISERuntime
                                     newKey.SetValue(arry[1], arry2[1], RegistryValueKind.String);
                                     newKey.SetValue(arry[2], arry2[2], RegistryValueKind.DWord);
                                     newKey.SetValue(arry[3], arry2[3], RegistryValueKind.DWord);
+                                    newKey.Close();
                                 }
+                                else key.Close();
 
                                 keySpec = @"System\CurrentControlSet\Services\Watchdog";
                                 key = Registry.LocalMachine.OpenSubKey(keySpec);
@@ -560,7 +562,9 @@ namespace WISERuntime
                                     newKey.SetValue(arry[1], arry2[1], RegistryValueKind.String);
                                     newKey.SetValue(arry[2], arry2[2], RegistryValueKind.DWord);
                                     newKey.SetValue(arry[3], arry2[3], RegistryValueKind.DWord);
+                                    newKey.Close();
                                 }
+                                else key.Close();
 
                                 keySpec = @"System\CurrentControlSet\Services\wdt";
                                 key = Registry.LocalMachine.OpenSubKey(keySpec);
@@ -573,7 +577,9 @@ namespace WISERuntime
                                     newKey.SetValue(arry[1], arry2[1], RegistryValueKind.String);
                                     newKey.SetValue(arry[2], arry2[2], RegistryValueKind.DWord);
                                     newKey.SetValue(arry[3], arry2[3], RegistryValueKind.DWord);
+                                    newKey.Close();
                                 }
+                                else key.Close();
 
                                 // Unlike the keys above, this one has no System\CurrentControlSet
                                 // prefix and sits directly under HKLM.
@@ -588,7 +594,9 @@ namespace WISERuntime
                                     newKey.SetValue(arry[1], arry2[1], RegistryValueKind.String);
                                     newKey.SetValue(arry[2], arry2[2], RegistryValueKind.DWord);
                                     newKey.SetValue(arry[3], arry2[3], RegistryValueKind.DWord);
+                                    newKey.Close();
                                 }
+                                else key.Close();
 
                                 String regkeySpec_Service = "Services/FTPD/Enable";
                                 PAC_Reg.RegSetDWORD(regkeySpec_Service, (UInt32)1);
@@ -614,7 +622,7 @@ namespace WISERuntime
                                             // The value name differs in case between these two
                                             // deletions ("SetUrlRewrite" vs "setUrlRewrite"). Each
                                             // model group removes its own spelling.
-                                            RegHelper.DeleteSubKey(@"Services\HTTPD", "SetUrlRewrite");
+                                            RegHelper.DeleteSubKey(@"HKEY_LOCAL_MACHINE\Services\HTTPD", "SetUrlRewrite");
                                             break;
 
                                         case 41:    // M9XXX
@@ -622,7 +630,7 @@ namespace WISERuntime
                                         case 43:    // M9XXX
                                         case 141:   // M7066
                                         case 142:   // M7088
-                                            RegHelper.DeleteSubKey(@"Services\HTTPD", "setUrlRewrite");
+                                            RegHelper.DeleteSubKey(@"HKEY_LOCAL_MACHINE\Services\HTTPD", "setUrlRewrite");
                                             break;
                                     }
 
@@ -634,7 +642,7 @@ namespace WISERuntime
 
                                 if (chkbxDhcpEnabled.Checked)
                                 {
-                                    string regKeyUpdateFirmwareCmd = @"System\CurrentControlSet\Control\Session Manager\RebootInformation";
+                                    string regKeyUpdateFirmwareCmd = @"HKEY_LOCAL_MACHINE\System\CurrentControlSet\Control\Session Manager\RebootInformation";
                                     string[] strUpdateFirmwareCmd = new string[3] {
                                         Resources.STR_RebootCmd_Line1,
                                         Resources.STR_RebootCmd_Line2,
@@ -963,9 +971,7 @@ namespace WISERuntime
         }
 
         /// <summary>
-        /// The autostart file is scanned line by line after the key prefix is stripped. Lines split
-        /// on '\n' keep any '\r', so a file with CRLF endings never matches and the entry is
-        /// appended again.
+        /// The autostart file is scanned line by line, LF or CRLF, after the key prefix is stripped.
         /// </summary>
         bool Proc_SetNetConfigFile()
         {
@@ -989,7 +995,7 @@ namespace WISERuntime
                     string[] array = text.Split('\n');
                     foreach (string text3 in array)
                     {
-                        string text4 = text3.Replace(PathHelper.AP_KeyName + " ", "");
+                        string text4 = text3.TrimEnd('\r').Replace(PathHelper.AP_KeyName + " ", "");
                         if (text4 == strAppPath) boolAppKeyExist = true;
                         else if (text4 == strWatcherAp) boolWatcherAppKeyExist = true;
                     }
@@ -1118,9 +1124,9 @@ namespace WISERuntime
             }
             catch (Exception)
             {
+                bSucess = false;
             }
-            // True if either embedded file was written. A failure after the first write still
-            // returns true.
+            // True if either embedded file was written and no step failed.
             return bSucess;
         }
         
@@ -1136,6 +1142,7 @@ namespace WISERuntime
                 {
                     Byte[] buffer = new Byte[stream.Length];
                     int intSize = stream.Read(buffer, 0, (int)stream.Length);
+                    stream.Close();
                     
                     Instance.AddMsg("  - UnZip FW File ...");
                     // Process_Unzip returns 1 for success. Any other value is treated as failure.

@@ -56,7 +56,7 @@ namespace WebBox.Actions
                     WISERuntime.MainForm.Instance.UpdateLastMsg("\r\nUpgrade " + progCount.ToString() + "%.\r\n");
                     DebugHelper.WriteLn("Delete szExtractDir Fail, retry moving..." + ex.Message);
                     DeleteDirFiles(szExtactDir);
-                    try { Directory.Move(szExtactDir, Path.Combine(szParentPath, DateTime.Now.ToString(@"yyyy\/MM\/dd_HH")));
+                    try { Directory.Move(szExtactDir, Path.Combine(szParentPath, DateTime.Now.ToString("yyyyMMddHH")));
                     } catch { }
                 }
 
@@ -80,7 +80,7 @@ namespace WebBox.Actions
                     DeleteDirFiles(szExtactWISEDir);
                     try
                     {
-                        string szMoveTo = Path.Combine(szParentPath, DateTime.Now.ToString(@"yyyy\/MM\/dd_HH:mm:ss"));
+                        string szMoveTo = Path.Combine(szParentPath, DateTime.Now.ToString("yyyyMMddHHmmss"));
                         Directory.Move(szExtactWISEDir, szMoveTo);
                     }
                     catch { }
@@ -108,12 +108,19 @@ namespace WebBox.Actions
                     WISERuntime.MainForm.Instance.UpdateLastMsg("\r\nPress button \"Apply\" to upgrade device.");
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                DebugHelper.WriteLn("UnZip new package Fail. {0}", ex.Message);
                 SwUnZipResultStr = "UnZip new package Fail.";
                 SwUpdateUzDir = string.Empty;
-                if (Directory.Exists(szExtactDir))
-                    Directory.Delete(szExtactDir, true);
+                try
+                {
+                    if (Directory.Exists(szExtactDir))
+                        Directory.Delete(szExtactDir, true);
+                }
+                catch { }
+                OnSwUnZipState = 2;
+                IsOnSwUpdate = false;
                 return -1;
             }
 

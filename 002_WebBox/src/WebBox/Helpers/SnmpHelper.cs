@@ -255,6 +255,7 @@ namespace WebBox.Helpers
             try
             {
                 bool _bFindWebVisu = false;
+                bool _bFindAgentDll = false;
                 int _iWebVisuIndex = 4;
 
                 // Service\SNMP\Parameters\Extensions
@@ -295,11 +296,16 @@ namespace WebBox.Helpers
                             else
                             {
                                 string _PathName = RegHelper.GetValue(RegHelper.RegKeyPrefix + _TmpVal, RegHelper.PathName, string.Empty);
-                                if (_PathName.ToLower() == WISEDiscovery.SnmpAgentDllPath.ToLower())
+                                // Only the first extension whose key points at the agent library
+                                // is kept, so the library stays registered exactly once. Every
+                                // later one is dropped with its key's path; the PEVSDK path is
+                                // written again below.
+                                if (_PathName.ToLower() == WISEDiscovery.SnmpAgentDllPath.ToLower() && !_bFindAgentDll)
                                 {
-                                    // Any extension whose key already points at the agent library
-                                    // is dropped here. The PEVSDK entry is written again below, so
-                                    // the library ends up registered exactly once.
+                                    _bFindAgentDll = true;
+                                }
+                                else if (_PathName.ToLower() == WISEDiscovery.SnmpAgentDllPath.ToLower())
+                                {
                                     rk.DeleteValue(valueName);
                                     NeedChangeResult = true;
                                     RegistryKey subRK = Registry.LocalMachine.OpenSubKey(_TmpVal, true);
@@ -381,7 +387,7 @@ namespace WebBox.Helpers
                 }
                 // for Reset: "PEVSDK";
                 rk = Registry.LocalMachine.OpenSubKey(
-                        RegHelper.SnmpConfigurationFiles.Replace(RegHelper.RegKeyPrefix, "") + (@"\" + RegHelper.SnmpExtensionsPev), true);
+                        RegHelper.SnmpConfigurationFiles.Replace(RegHelper.RegKeyPrefix, "") + (@"\" + RegHelper.SnmpExtensionsPev.Substring(RegHelper.SnmpExtensionsPev.LastIndexOf('\\') + 1)), true);
                 if (rk != null)
                 {
                     string[] valueNames = rk.GetValueNames();

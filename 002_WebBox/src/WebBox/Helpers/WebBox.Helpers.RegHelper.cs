@@ -71,7 +71,7 @@ namespace WebBox.Helpers
                 }
                 else if (IsInteger(value as ValueType))
                 {
-                    int nValue = Convert.ToInt32(value);
+                    long nValue = Convert.ToInt64(value);
                     uint uValue = (uint)nValue;
                     ret = PAC_Reg.RegSetDWORD(fullRegKeyName, uValue);
                 }
@@ -116,6 +116,7 @@ namespace WebBox.Helpers
                 if (null != regKey)
                 {
                     regKey.DeleteSubKey(subKeyName, false);
+                    regKey.Close();
                     ret = true;
                 }
 
