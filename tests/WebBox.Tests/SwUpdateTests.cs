@@ -96,6 +96,13 @@ namespace WebBox.Tests
             string httpd = File.ReadAllText(Path.Combine(device.Registry, "LocalMachine/software/intermec/inc/values.xml"));
             Assert.Matches(@"IA_USE_HTTPD""\s*type=""int"">1<", httpd);
             Assert.Equal(new[] { "started -Successfully_Upgrade_OldVer@1.0.3" }, RuntimeLines(1));
+
+            // The same with a trailing separator on the update folder.
+            Directory.CreateDirectory("/wwwroot/upd-test/www");
+            File.Copy(Path.Combine(Device.Out, "WISEProd.exe"), "/wwwroot/upd-test/WISEProd.exe");
+            device.SwUpdate("UZ_DirPath=/wwwroot/upd-test/@OldVerStr=1.0.4");
+            Assert.Equal("new version", File.ReadAllText(Path.Combine(Old, "www/index.html")));
+            Assert.Equal(new[] { "started -Successfully_Upgrade_OldVer@1.0.4" }, RuntimeLines(1));
         }
 
         [Fact]

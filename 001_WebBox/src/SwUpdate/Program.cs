@@ -667,7 +667,7 @@ namespace SwUpdate
 
 
                 howstep++;
-                if (uzDirPath != uzWebBoxRoot)
+                if (uzDirPath != uzWebBoxRoot && Directory.Exists(uzDirPath))
                 {
                     Directory.Delete(uzDirPath);
                 }

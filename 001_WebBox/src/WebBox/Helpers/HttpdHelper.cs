@@ -185,6 +185,7 @@ namespace WebBox.Helpers
             catch
             {
             }
+            p.Close();
 
             result = int.Parse(GetRegValue("IA_USE_HTTPD", "-1"));
             // One retry with the same arguments when the flag does not match the request (1 for
@@ -213,6 +214,7 @@ namespace WebBox.Helpers
                 catch
                 {
                 }
+                p222.Close();
                 result = int.Parse(GetRegValue("IA_USE_HTTPD", "-1"));
             }
 
@@ -256,6 +258,7 @@ namespace WebBox.Helpers
             catch
             {
             }
+            p.Close();
 
             result = int.Parse(GetRegValue("IA_USE_HTTPD", "-1"));
 
@@ -291,6 +294,7 @@ namespace WebBox.Helpers
             catch
             {
             }
+            p.Close();
 
             result = int.Parse(GetRegValue("IA_USE_HTTPD", "-1"));
 
@@ -358,6 +362,7 @@ namespace WebBox.Helpers
             catch
             {
             }
+            p.Close();
 
             result = int.Parse(GetRegValue("IA_USE_HTTPD", "-1"));
             DebugHelper.WriteLn("HTTPD=" + result.ToString());
@@ -387,6 +392,7 @@ namespace WebBox.Helpers
                 catch
                 {
                 }
+                p222.Close();
                 result = int.Parse(GetRegValue("IA_USE_HTTPD", "-1"));
             }
 

@@ -49,7 +49,7 @@ namespace WebBox.Helpers
                 th32ParentProcessID = GetUInt(aData, 24);
                 pcPriClassBase = GetUInt(aData, 28);
                 dwFlags = GetUInt(aData, 32);
-                szExeFile = GetString(aData, 36, 260);
+                szExeFile = GetString(aData, 36, 520);
                 th32MemoryBase = GetUInt(aData, 556);
                 th32AccessKey = GetUInt(aData, 560);
             }
@@ -239,7 +239,7 @@ namespace WebBox.Helpers
             // Opens the process by its ID, terminates it with exit code 0, then closes the handle
             // that was opened.
             IntPtr hModule = OpenProcess((int)1, false, (int)handle);
-            if (hModule != (IntPtr)(-1))
+            if (hModule != IntPtr.Zero)
             {
                 TerminateProcess(hModule, 0);
                 CloseHandle(hModule);
@@ -279,6 +279,7 @@ namespace WebBox.Helpers
                 {
                     // Wraps any failure with its message only. The original exception type and
                     // stack trace are not kept.
+                    CloseToolhelp32Snapshot(hModule);
                     throw new Exception("Unable to get the current processes - " + ex.Message);
                 }
                 CloseToolhelp32Snapshot(hModule);
