@@ -300,11 +300,8 @@ namespace WebBox.Helpers
                                 // is kept, so the library stays registered exactly once. Every
                                 // later one is dropped with its key's path; the PEVSDK path is
                                 // written again below.
-                                if (_PathName.ToLower() == WISEDiscovery.SnmpAgentDllPath.ToLower() && !_bFindAgentDll)
-                                {
-                                    _bFindAgentDll = true;
-                                }
-                                else if (_PathName.ToLower() == WISEDiscovery.SnmpAgentDllPath.ToLower())
+                                bool _bAgentDll = _PathName.ToLower() == WISEDiscovery.SnmpAgentDllPath.ToLower();
+                                if (_bAgentDll && _bFindAgentDll)
                                 {
                                     rk.DeleteValue(valueName);
                                     NeedChangeResult = true;
@@ -315,6 +312,7 @@ namespace WebBox.Helpers
                                         subRK.Close();
                                     }
                                 }
+                                _bFindAgentDll |= _bAgentDll;
                             }
                         }
                         // Get Largest index;
