@@ -52,7 +52,7 @@ namespace SwUpdate
         {
             // 0 means no update ran, -1 an exception, 200 success, and 2 to 7 the update stage
             // that stopped (see UpdateProcess).
-            int whatIszboxupdateStep = 0;
+            int updateStep = 0;
             try
             {
                 try
@@ -68,7 +68,7 @@ namespace SwUpdate
                         }
 
                         //=== +++ === 開始進行資料更新 === +++ ============
-                        whatIszboxupdateStep = UpdateProcess();
+                        updateStep = UpdateProcess();
                         //=== +++ === 結束目前的程式 === +++ ============
                     }
                     else
@@ -89,7 +89,7 @@ namespace SwUpdate
                 {
                     // Caught here so the finally still restarts the web app.
                     errMsg = e.Message;
-                    whatIszboxupdateStep = -1;
+                    updateStep = -1;
                 }
                 finally
                 {
@@ -109,7 +109,7 @@ namespace SwUpdate
                         // "-Fail_Upgrade_OldVer@V".
                         if (!string.IsNullOrEmpty(WebBoxOldVerStr))
                         {
-                            process.StartInfo.Arguments = @"-" + (whatIszboxupdateStep == 200 ? "Successfully_Upgrade" : "Fail_Upgrade") + @"_OldVer@" + WebBoxOldVerStr;
+                            process.StartInfo.Arguments = @"-" + (updateStep == 200 ? "Successfully_Upgrade" : "Fail_Upgrade") + @"_OldVer@" + WebBoxOldVerStr;
                         }
                         else
                         {
@@ -143,11 +143,11 @@ namespace SwUpdate
         /// </summary>
         private static void ParsingCommand(string[] arguments)
         {
-            foreach (string singleArgument0 in arguments)
+            foreach (string argument in arguments)
             {
                 // The trailing '@' makes Split yield the whole argument even without a separator.
                 // Empty pieces are skipped.
-                string singleArgument = (singleArgument0 + @"@");
+                string singleArgument = (argument + @"@");
 
                 string[] args = singleArgument.Split('@');
 
@@ -356,7 +356,7 @@ namespace SwUpdate
                 int num = 1;
                 foreach (WebBox.Helpers.ProcessHelper p in ps)
                 {
-                    Console.WriteLine(@"{0} -- {1} -- {2}", num, p.ProcessName, ((IntPtr)p.Handle).ToInt32().ToString("X8"));
+                    Console.WriteLine(@"{0} -- {1} -- {2}", num, p.ProcessName, p.Handle.ToInt32().ToString("X8"));
                     num++;
                 }
             }
@@ -375,7 +375,7 @@ namespace SwUpdate
                 // nothing.
                 foreach (WebBox.Helpers.ProcessHelper p in ps)
                 {
-                    int intptr = ((IntPtr)p.Handle).ToInt32();
+                    int intptr = p.Handle.ToInt32();
                     if (pid == intptr)
                     {
                         Console.WriteLine(@"終止 ---> {0}", p.ProcessName);
@@ -591,7 +591,7 @@ namespace SwUpdate
             //=== +++ === 開始進行資料更新 === +++ ============
             howstep++;
             string oldWebBoxRoot = PathHelper.DefaultWISERoot + "_old";
-            try   //try
+            try
             {
                 // The web server is stopped before any folder is moved. The finally below restarts
                 // it on every path out of this try, including the early returns.
@@ -708,7 +708,7 @@ namespace SwUpdate
             ProcessHelper[] p = ProcessHelper.GetProcesses();
             foreach (ProcessHelper s in p)
             {
-                if (s.ProcessName.ToLower().StartsWith("httpdapi.exe") || s.ProcessName.ToLower().StartsWith("httpdapi.exe"))
+                if (s.ProcessName.ToLower().StartsWith("httpdapi.exe"))
                 {
                     s.Kill();
                 }
@@ -742,15 +742,14 @@ namespace SwUpdate
             // Patterns may be separated by '|' or ','. Each is trimmed, and a pattern that fails
             // is skipped. Only files are returned, not folders. Overlapping patterns can list a
             // file twice.
-            string[] tmpArr = multiSearchPattern.Split('|', ',');
+            string[] patterns = multiSearchPattern.Split('|', ',');
 
             List<string> fileArr = new List<string>();
-            foreach (string tmp0 in tmpArr)
+            foreach (string pattern in patterns)
             {
                 try
                 {
-                    string tmp = tmp0.Trim();
-                    fileArr.AddRange(Directory.GetFiles(path, tmp));//搜尋該路徑某一副檔名之所有檔名
+                    fileArr.AddRange(Directory.GetFiles(path, pattern.Trim()));//搜尋該路徑某一副檔名之所有檔名
                 }
                 catch { }
             }

@@ -22,7 +22,7 @@ namespace WebBox.Helpers
             }
         }
 
-        private static string dateTimeFormate = "_yyyyMMdd";
+        private static string dateTimeFormat = "_yyyyMMdd";
 
         /// <summary>
         /// Appends one formatted line to a per-day file in PathHelper.DebugDir, trying at most
@@ -32,7 +32,7 @@ namespace WebBox.Helpers
         {
             if (EnableDebug)
             {
-                int ex = 0;
+                int suffix = 0;
                 try
                 {
                     for (int i = 0; i < 3; i++)
@@ -42,13 +42,12 @@ namespace WebBox.Helpers
                         {
                             System.IO.Directory.CreateDirectory(debugDir);
                         }
-                        var dheader = "debug" + DateTime.Now.Date.ToString(dateTimeFormate);
-                        var dd = new System.IO.DirectoryInfo(debugDir);
+                        var dheader = "debug" + DateTime.Now.Date.ToString(dateTimeFormat);
                         var ar = System.IO.Directory.GetFiles(debugDir, dheader + "_*.log");
                         string fm;
                         // First pass with matching files present: reuse the last name in sorted
-                        // order and take its trailing number, e.g. debug_<date>_2.log gives ex =
-                        // 2.
+                        // order and take its trailing number, e.g. debug_<date>_2.log gives
+                        // suffix = 2.
                         if (ar.Length > 0 && i == 0)
                         {
                             System.Array.Sort(ar);
@@ -57,15 +56,15 @@ namespace WebBox.Helpers
                             string[] exs = fn.Split(new[] { '_' });
                             if (exs.Length > 2)
                             {
-                                ex = int.Parse(exs[exs.Length - 1]);
+                                suffix = int.Parse(exs[exs.Length - 1]);
                             }
                         }
                         else
                         {
-                            // Later passes, or no matching file yet: the suffix is ex + i, so
-                            // after _2 fails the next try is _3. With ex and i both 0 the name has
-                            // no suffix.
-                            int next = ex + i;
+                            // Later passes, or no matching file yet: the number is suffix + i, so
+                            // after _2 fails the next try is _3. With suffix and i both 0 the name
+                            // has no number.
+                            int next = suffix + i;
                             fm = dheader + (next == 0 ? "" : "_" + next) + ".log";
                         }
                         var fileName = System.IO.Path.Combine(debugDir, fm);

@@ -20,7 +20,7 @@ namespace WebBox.Helpers
 
         public const short FILE_ATTRIBUTE_NORMAL = 0x0080;
         public const short INVALID_HANDLE_VALUE = -1;
-        public const uint GENERIC_READ = (uint)0x80000000;
+        public const uint GENERIC_READ = 0x80000000;
         public const uint GENERIC_WRITE = 0x40000000;
         public const int FILE_SHARE_READ = 0x00000001;
         public const int CREATE_NEW = 1;
@@ -86,10 +86,10 @@ namespace WebBox.Helpers
                         value = ((string[])val)[0].ToString();
                     else
                         value = val.ToString();
-                    int ex = value.IndexOf('\0');
-                    if (ex >= 0)
+                    int nulIndex = value.IndexOf('\0');
+                    if (nulIndex >= 0)
                     {
-                        value = value.Substring(0, ex);
+                        value = value.Substring(0, nulIndex);
                     }
                     return value;
                 }
@@ -192,29 +192,29 @@ namespace WebBox.Helpers
             // enable, 0 for disable).
             if ((result != 0 && !isEnable) || ((result != 1) && isEnable))
             {
-                Process p222 = new Process();
-                p222.StartInfo = new ProcessStartInfo();
-                p222.StartInfo.UseShellExecute = false;
-                p222.StartInfo.WorkingDirectory = @"\WindowsCE\Enterprise";
-                p222.StartInfo.FileName = "SwitchHttpd.exe";
+                Process pRetry = new Process();
+                pRetry.StartInfo = new ProcessStartInfo();
+                pRetry.StartInfo.UseShellExecute = false;
+                pRetry.StartInfo.WorkingDirectory = @"\WindowsCE\Enterprise";
+                pRetry.StartInfo.FileName = "SwitchHttpd.exe";
                 if (isEnable)
                 {
-                    p222.StartInfo.Arguments = "/disable_httpd 0 /enable_httpd 80 /httpd_port 80";
+                    pRetry.StartInfo.Arguments = "/disable_httpd 0 /enable_httpd 80 /httpd_port 80";
                 }
                 else
                 {
-                    p222.StartInfo.Arguments = "/disable_httpd 0 /enable_httpd 80 /httpd_port 8080";
+                    pRetry.StartInfo.Arguments = "/disable_httpd 0 /enable_httpd 80 /httpd_port 8080";
                 }
-                p222.Start();
+                pRetry.Start();
                 try
                 {
-                    p222.WaitForExit(2000);
-                    p222.Kill();
+                    pRetry.WaitForExit(2000);
+                    pRetry.Kill();
                 }
                 catch
                 {
                 }
-                p222.Close();
+                pRetry.Close();
                 result = int.Parse(GetRegValue("IA_USE_HTTPD", "-1"));
             }
 
@@ -370,29 +370,29 @@ namespace WebBox.Helpers
             // flag is not 1.
             if (!isEnable || ((result != 1) && isEnable))
             {
-                Process p222 = new Process();
-                p222.StartInfo = new ProcessStartInfo();
-                p222.StartInfo.UseShellExecute = false;
-                p222.StartInfo.WorkingDirectory = @"\WindowsCE\Enterprise";
-                p222.StartInfo.FileName = "SwitchHttpd.exe";
+                Process pRetry = new Process();
+                pRetry.StartInfo = new ProcessStartInfo();
+                pRetry.StartInfo.UseShellExecute = false;
+                pRetry.StartInfo.WorkingDirectory = @"\WindowsCE\Enterprise";
+                pRetry.StartInfo.FileName = "SwitchHttpd.exe";
                 if (isEnable)
                 {
-                    p222.StartInfo.Arguments = "/disable_httpd 0 /enable_httpd 80 /httpd_port 80";
+                    pRetry.StartInfo.Arguments = "/disable_httpd 0 /enable_httpd 80 /httpd_port 80";
                 }
                 else
                 {
-                    p222.StartInfo.Arguments = "/disable_httpd 0 /enable_httpd 80 /httpd_port 8080";
+                    pRetry.StartInfo.Arguments = "/disable_httpd 0 /enable_httpd 80 /httpd_port 8080";
                 }
-                p222.Start();
+                pRetry.Start();
                 try
                 {
-                    p222.WaitForExit(2000);
-                    p222.Kill();
+                    pRetry.WaitForExit(2000);
+                    pRetry.Kill();
                 }
                 catch
                 {
                 }
-                p222.Close();
+                pRetry.Close();
                 result = int.Parse(GetRegValue("IA_USE_HTTPD", "-1"));
             }
 

@@ -123,7 +123,7 @@ namespace WebBox.Helpers
                 get
                 {
                     // The buffer is read as UTF-16, and the name ends at the first NUL.
-                    return szExeFile.Substring(0, szExeFile.IndexOf('\0')); ;
+                    return szExeFile.Substring(0, szExeFile.IndexOf('\0'));
                 }
             }
             public UInt64 PID
@@ -238,11 +238,11 @@ namespace WebBox.Helpers
         {
             // Opens the process by its ID, terminates it with exit code 0, then closes the handle
             // that was opened.
-            IntPtr hModule = OpenProcess((int)1, false, (int)handle);
-            if (hModule != IntPtr.Zero)
+            IntPtr hProcess = OpenProcess(1, false, (int)handle);
+            if (hProcess != IntPtr.Zero)
             {
-                TerminateProcess(hModule, 0);
-                CloseHandle(hModule);
+                TerminateProcess(hProcess, 0);
+                CloseHandle(hProcess);
             }
         }
 
@@ -254,8 +254,8 @@ namespace WebBox.Helpers
             ArrayList returnValue = new ArrayList();
             // The snapshot handle counts as valid only when positive. Otherwise an exception is
             // thrown and no list is returned.
-            IntPtr hModule = CreateToolhelp32Snapshot(0x40000000 | 0x00000002, 0);
-            if ((int)hModule > 0)
+            IntPtr hSnapshot = CreateToolhelp32Snapshot(0x40000000 | 0x00000002, 0);
+            if ((int)hSnapshot > 0)
             {
                 try
                 {
@@ -264,7 +264,7 @@ namespace WebBox.Helpers
                     // One buffer is reused for every call. Each entry is copied into a new
                     // PROCESSENTRY32 before Process32Next overwrites it.
                     byte[] lpData = pe.ToByteArray();
-                    int retValue = Process32First(hModule, lpData);
+                    int retValue = Process32First(hSnapshot, lpData);
                     // Enumeration stops on the first return other than 1, which includes reaching
                     // the end of the list.
                     while (retValue == 1)
@@ -272,17 +272,17 @@ namespace WebBox.Helpers
                         pe = new PROCESSENTRY32(lpData);
                         ProcessHelper ps = new ProcessHelper(new IntPtr((int)pe.PID), pe.Name, (int)pe.ThreadCount, (int)pe.BaseAddress);
                         returnValue.Add(ps);
-                        retValue = Process32Next(hModule, lpData);
+                        retValue = Process32Next(hSnapshot, lpData);
                     }
                 }
                 catch (Exception ex)
                 {
                     // Wraps any failure with its message only. The original exception type and
                     // stack trace are not kept.
-                    CloseToolhelp32Snapshot(hModule);
+                    CloseToolhelp32Snapshot(hSnapshot);
                     throw new Exception("Unable to get the current processes - " + ex.Message);
                 }
-                CloseToolhelp32Snapshot(hModule);
+                CloseToolhelp32Snapshot(hSnapshot);
                 // Converts the ArrayList to a typed array. An empty snapshot gives an empty array.
                 return (ProcessHelper[])returnValue.ToArray(typeof(ProcessHelper));
             }
