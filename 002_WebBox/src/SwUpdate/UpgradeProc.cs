@@ -35,19 +35,19 @@ namespace SwUpdate
 
         public static int UpgradeProcess(string uzDirPath, bool backup_rule_flag)
         {
-            int process = 1;
+            int step = 1;
             CloseMainForm();
             System.Threading.Thread.Sleep(1000);
             ProcessHelper[] processlist = ProcessHelper.GetProcesses();
-            foreach (ProcessHelper pList in processlist)
+            foreach (ProcessHelper proc in processlist)
             {
-                if (pList.ProcessName.ToLower() == "wiseprod" || pList.ProcessName.ToLower() == "wiseprodhs")
+                if (proc.ProcessName.ToLower() == "wiseprod" || proc.ProcessName.ToLower() == "wiseprodhs")
                 {
-                    pList.Kill();
+                    proc.Kill();
                 }
             }
             CloseMainForm();
-            process++;
+            step++;
             //Get New Version File
             zipUpdatePath = System.IO.Path.Combine(uzDirPath, "WISEProd.exe");
             if (!System.IO.File.Exists(zipUpdatePath))
@@ -56,16 +56,16 @@ namespace SwUpdate
                 if (!System.IO.File.Exists(zipUpdatePath))
                 {
                     Directory.Delete(uzDirPath, true);
-                    return process;
+                    return step;
                 }
             }
             zipDirPath = System.IO.Path.GetDirectoryName(zipUpdatePath);
-            process++;
+            step++;
             updateCfgPath = System.IO.Path.Combine(zipDirPath, "cgi-bin");
             if (!System.IO.Directory.Exists(updateCfgPath))
             {
                 Directory.Delete(uzDirPath, true);
-                return process;
+                return step;
             }
 
             string old_wise_root = PathHelper.DefaultWISERoot + @"_old";
@@ -99,10 +99,10 @@ namespace SwUpdate
                         }
                     }
                     Directory.Move(PathHelper.DefaultWISERoot, old_wise_root);
-                    if (Directory.Exists(PathHelper.DefaultWISERoot)) return process;
+                    if (Directory.Exists(PathHelper.DefaultWISERoot)) return step;
                 }
                
-                process++;
+                step++;
                 if (Directory.Exists(zipDirPath))
                 {
                     Directory.Move(zipDirPath, PathHelper.DefaultWISERoot);
@@ -110,7 +110,7 @@ namespace SwUpdate
                 if (!Directory.Exists(PathHelper.DefaultWISERoot))
                 {
                     Directory.Move(old_wise_root, PathHelper.DefaultWISERoot);
-                    return process;
+                    return step;
                 }
                 #region backup info files
                 if (backup_rule_flag)
@@ -136,7 +136,7 @@ namespace SwUpdate
                     catch (Exception ex) { Console.WriteLine(@"Backup Info Files Error: {0}", ex.ToString()); }
                 }
                 #endregion
-                process++;
+                step++;
                 if (uzDirPath != zipDirPath && Directory.Exists(uzDirPath))
                     Directory.Delete(uzDirPath);
             }
@@ -146,7 +146,7 @@ namespace SwUpdate
                 {
                     Directory.Move(old_wise_root, PathHelper.DefaultWISERoot);
                 }
-                return process;
+                return step;
             }
             finally
             {
@@ -155,7 +155,7 @@ namespace SwUpdate
                 System.Threading.Thread.Sleep(1000);
                 HttpdHelper.RunHttpd(true);
             }
-            process++;
+            step++;
             return 200;
         }
 
@@ -175,11 +175,11 @@ namespace SwUpdate
         private static void CloseStatus()
         {
             ProcessHelper[] processlist = ProcessHelper.GetProcesses();
-            foreach (ProcessHelper pList in processlist)
+            foreach (ProcessHelper proc in processlist)
             {
-                if (pList.ProcessName.ToLower() == "wiseprod" || pList.ProcessName.ToLower() == "wiseprodhs")
+                if (proc.ProcessName.ToLower() == "wiseprod" || proc.ProcessName.ToLower() == "wiseprodhs")
                 {
-                    pList.Kill();
+                    proc.Kill();
                 }
             }
         }

@@ -98,16 +98,16 @@ namespace WISERuntime
 
             // The hidden M9000 panel row is 32 pixels high. Everything below it moves up by that
             // amount, and the form shrinks by the same amount.
-            int intValue = 32;
+            int hiddenRowHeight = 32;
             rb_M9000MiNiOS7.Visible = false;
             panelM9000.Visible = false;
 
-            Label_FW.Top -= intValue;
-            comboBox_Version.Top -= intValue;
-            Button_Start.Top -= intValue;
-            Button_About.Top -= intValue;
-            listBox_Message.Top -= intValue;
-            this.Height -= intValue;
+            Label_FW.Top -= hiddenRowHeight;
+            comboBox_Version.Top -= hiddenRowHeight;
+            Button_Start.Top -= hiddenRowHeight;
+            Button_About.Top -= hiddenRowHeight;
+            listBox_Message.Top -= hiddenRowHeight;
+            this.Height -= hiddenRowHeight;
 
             //disable all, the detected device enables its own selection
             rb_I7000MiNiOS7.Enabled = false;
@@ -245,12 +245,12 @@ namespace WISERuntime
                     #endregion
                 }
 
-                // The status messages are set from the same selection code, before any firmware is
-                // found. This keeps the extractor's text in step even when the scan fails.
-                ZipExtractor.SetStatusMessage(nSelected);             
+                // The extractor's model name, the package password, is set from the same selection
+                // code, before any firmware is found, so it stays in step even when the scan fails.
+                ZipExtractor.SetModelName(nSelected);             
 
                 // Models with no dedicated key build one from HW_Name plus the shared suffix. The
-                // null check at 241 can therefore only fail if both resources are null.
+                // null check below can therefore only fail if both resources are null.
                 if(firmwareKey == null)
                     firmwareKey =  HW_Name + Resources.STR_INSTALLER_KEY;
                 // The firmware selection is reset before scanning. With no matching file, or no
@@ -323,7 +323,7 @@ namespace WISERuntime
             }
         }
 
-        #region RadioBtn Enent
+        #region RadioBtn Event
 
         /// <summary>
         /// This is wired to Form.Load. It loads the version list for whichever button is already
@@ -423,8 +423,7 @@ namespace WISERuntime
             {
                 foreach (RadioButton other in _radioBtns)
                 {
-                    // The cast to object forces a reference comparison against the sender.
-                    if ((object)other != sender && other.Checked)
+                    if (other != sender && other.Checked)
                         other.Checked = false;
                 }
             }
@@ -599,7 +598,7 @@ namespace WISERuntime
                                 else key.Close();
 
                                 String regkeySpec_Service = "Services/FTPD/Enable";
-                                PAC_Reg.RegSetDWORD(regkeySpec_Service, (UInt32)1);
+                                PAC_Reg.RegSetDWORD(regkeySpec_Service, 1);
 
 
                                 String regkeySpec_Desc = "Ident/Description";
@@ -975,7 +974,7 @@ namespace WISERuntime
         /// </summary>
         bool Proc_SetNetConfigFile()
         {
-            bool sucessFlag = false;
+            bool successFlag = false;
             try
             {
                 string strAppPath = @"\Temp\fw\" + PathHelper.DefaultWISEAP;
@@ -992,12 +991,12 @@ namespace WISERuntime
                         read.Close();
                     }
 
-                    string[] array = text.Split('\n');
-                    foreach (string text3 in array)
+                    string[] lines = text.Split('\n');
+                    foreach (string line in lines)
                     {
-                        string text4 = text3.TrimEnd('\r').Replace(PathHelper.AP_KeyName + " ", "");
-                        if (text4 == strAppPath) boolAppKeyExist = true;
-                        else if (text4 == strWatcherAp) boolWatcherAppKeyExist = true;
+                        string entry = line.TrimEnd('\r').Replace(PathHelper.AP_KeyName + " ", "");
+                        if (entry == strAppPath) boolAppKeyExist = true;
+                        else if (entry == strWatcherAp) boolWatcherAppKeyExist = true;
                     }
                 }
 
@@ -1016,17 +1015,17 @@ namespace WISERuntime
                 }
                 // This returns true even when nothing was written. Only an I/O exception gives
                 // false.
-                sucessFlag = true;
+                successFlag = true;
             }
             catch
             {
             }
-            return sucessFlag;
+            return successFlag;
         }
 
         bool Proc_StopService()
         {
-            bool bSucess = false;
+            bool bSuccess = false;
             string appPath = Path.Combine(PathHelper.AppDir, Resources.STR_ResetAllServiceBat);
             if (!System.IO.File.Exists(appPath)) return false;
 
@@ -1043,18 +1042,18 @@ namespace WISERuntime
             // is not killed on timeout.
             for (int i = 0; i < 10; i++)
             {
-                bSucess = process.WaitForExit(2000);
-                if (bSucess)
+                bSuccess = process.WaitForExit(2000);
+                if (bSuccess)
                 {
                     break;
                 }
             }
-            return bSucess;
+            return bSuccess;
         }
 
         bool Proc_InstallService()
         {
-            bool bSucess = false;
+            bool bSuccess = false;
             try
             {
                 //copy watchdog and reset bat file
@@ -1076,7 +1075,7 @@ namespace WISERuntime
                     fileStream.Write(bs, 0, streamLength);
                     fileStream.Flush();
                     fileStream.Close();
-                    bSucess = true;
+                    bSuccess = true;
                     stream.Close();
                 }
 
@@ -1098,13 +1097,13 @@ namespace WISERuntime
                 }
                 catch
                 {
-                    string filenameRemaned;
+                    string filenameRenamed;
                     // If the file cannot be deleted, it is renamed aside with a timestamp so the
                     // new copy can be written to the original path. The "hh" format is a 12-hour
                     // clock.
-                    filenameRemaned = Path.Combine(Path.GetDirectoryName(PathHelper.WISEWatchDogAP), "orgW5xxMgr" + DateTime.Now.ToString("yyyyMMdd_hhmmss"));
+                    filenameRenamed = Path.Combine(Path.GetDirectoryName(PathHelper.WISEWatchDogAP), "orgW5xxMgr" + DateTime.Now.ToString("yyyyMMdd_hhmmss"));
                     
-                    System.IO.File.Move(PathHelper.WISEWatchDogAP, filenameRemaned);
+                    System.IO.File.Move(PathHelper.WISEWatchDogAP, filenameRenamed);
                 }
                 stream = GetFile_Stream(PathHelper.WISEWatchDogName);
                 if (stream != null)
@@ -1118,21 +1117,21 @@ namespace WISERuntime
                     fileStream.Write(bs, 0, streamLength);
                     fileStream.Flush();
                     fileStream.Close();
-                    bSucess = true;
+                    bSuccess = true;
                     stream.Close();
                 }
             }
             catch (Exception)
             {
-                bSucess = false;
+                bSuccess = false;
             }
             // True if either embedded file was written and no step failed.
-            return bSucess;
+            return bSuccess;
         }
         
         bool FlashFirmware()
         {
-            bool bSucess = false;
+            bool bSuccess = false;
             try
             {
                 // The whole package is read into memory at once. A null Firmware_Path throws and
@@ -1141,29 +1140,29 @@ namespace WISERuntime
                 if (stream != null)
                 {
                     Byte[] buffer = new Byte[stream.Length];
-                    int intSize = stream.Read(buffer, 0, (int)stream.Length);
+                    stream.Read(buffer, 0, (int)stream.Length);
                     stream.Close();
                     
                     Instance.AddMsg("  - UnZip FW File ...");
                     // Process_Unzip returns 1 for success. Any other value is treated as failure.
                     if(SoftwareUpdate.Process_Unzip(buffer) == 1)
                     {
-                        bSucess = true;
+                        bSuccess = true;
                     }
                 } 
             }
             catch 
             {
             }
-            return bSucess;
+            return bSuccess;
         }
 
         Stream GetFile_Stream(string fileName)
         {
-            string strNameSpace = "WISERuntime." + fileName;
+            string resourceName = "WISERuntime." + fileName;
 
             System.Reflection.Assembly assm = System.Reflection.Assembly.GetExecutingAssembly();
-            return assm.GetManifestResourceStream(strNameSpace);
+            return assm.GetManifestResourceStream(resourceName);
             
         }
 

@@ -7,46 +7,45 @@ namespace ZipPackaging
 {
     class ZipExtractor
     {
-        public static string StatusMessage = "WISE-5231";
+        public static string ModelName = "WISE-5231";
 
         private static uint pro_min = 0;
         private static uint pro_max = 100;
         private static uint pro_cur = 0;
         private static uint pro_allNum = 1;
 
-        public static void SetStatusMessage(int cpu)
+        public static void SetModelName(int productCode)
         {
-            int cType = cpu;
-            switch (cType)
+            switch (productCode)
             {
                 case 0:
                 case 3:
-                    StatusMessage = "WISE-5231";
+                    ModelName = "WISE-5231";
                     break;
                 case 1:
-                    StatusMessage = "WISE-5234";
+                    ModelName = "WISE-5234";
                     break;
                 case 2:
-                    StatusMessage = "WISE-5236";
+                    ModelName = "WISE-5236";
                     break;
                 case 0x16://22
-                    StatusMessage = "WISE-5238";
+                    ModelName = "WISE-5238";
                     break;
                 case 41:
                 case 42:
                 case 43:
-                    StatusMessage = "WISE-5231F";
+                    ModelName = "WISE-5231F";
                     break;
                 case 0x64:
-                    StatusMessage = "WISE-5039II";
+                    ModelName = "WISE-5039II";
                     break;
                 case 0x8d:
                 case 0x8e:
                 case 0x8f:
-                    StatusMessage = "WISE-5031II";
+                    ModelName = "WISE-5031II";
                     break;
                 case 122:
-                    StatusMessage = "WISE-5231";
+                    ModelName = "WISE-5231";
                     break;
                 default:
                     break;
@@ -103,28 +102,28 @@ namespace ZipPackaging
                 zipfile = Ionic.Zip.ZipFile.Read(new MemoryStream(buf));
                 if (zipfile != null)
                 {
-                    bool sytemlose = false,
-                        wiserumtimeok = false,
+                    bool encrypted = false,
+                        wiseruntimeok = false,
                         wwwok = false;
-                    foreach (Ionic.Zip.ZipEntry entity in zipfile)
+                    foreach (Ionic.Zip.ZipEntry entry in zipfile)
                     {
-                        if (!entity.IsDirectory)
+                        if (!entry.IsDirectory)
                         {
-                            if (!wiserumtimeok)
+                            if (!wiseruntimeok)
                             {
-                                string fname = Path.GetFileName(entity.FileName).ToLower();
+                                string fname = Path.GetFileName(entry.FileName).ToLower();
                                 if (fname.Equals("wiseprodhs"))
                                 {
-                                    wiserumtimeok = true;
+                                    wiseruntimeok = true;
                                     try
                                     {
                                         MemoryStream ms = new MemoryStream();
-                                        entity.Extract(ms);
-                                        sytemlose = false;
+                                        entry.Extract(ms);
+                                        encrypted = false;
                                     }
                                     catch (Exception)
                                     {
-                                        sytemlose = true;
+                                        encrypted = true;
                                     }
                                 }
                             }
@@ -133,16 +132,16 @@ namespace ZipPackaging
                         {
                             if (!wwwok)
                             {
-                                string fname = Path.GetFileName(entity.FileName).ToLower();
+                                string fname = Path.GetFileName(entry.FileName).ToLower();
                                 if (fname.Equals("cgi-bin"))
                                 {
                                     wwwok = true;
                                 }
                             }
                         }
-                        if (wiserumtimeok && wwwok) break;
+                        if (wiseruntimeok && wwwok) break;
                     }
-                    if (!sytemlose)
+                    if (!encrypted)
                     {
                         if (zipfile != null) zipfile.Dispose();
                         return -1;

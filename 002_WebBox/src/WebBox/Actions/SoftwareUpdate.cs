@@ -32,22 +32,22 @@ namespace WebBox.Actions
                 return 0;
 
             DeleteTmpUnzipDirs();
-            string szExtactDir = String.Empty;
+            string szExtractDir = String.Empty;
             try
             {
-                string szParentPath = Path.GetDirectoryName(PathHelper.DefaultWISERoot);//C:\
+                string szParentPath = Path.GetDirectoryName(PathHelper.DefaultWISERoot);
                 string szUzPath = "WISE_" + Path.GetFileNameWithoutExtension(DateTime.Now.ToString(@"yyyy\/MM\/dd_HH:mm:ss"));
-                szExtactDir = Path.Combine(szParentPath, szUzPath);
+                szExtractDir = Path.Combine(szParentPath, szUzPath);
                 try
                 {
 
-                    if (File.Exists(szExtactDir))
-                        File.Delete(szExtactDir);
-                    if (Directory.Exists(szExtactDir))
+                    if (File.Exists(szExtractDir))
+                        File.Delete(szExtractDir);
+                    if (Directory.Exists(szExtractDir))
                     {
                         progCount += 1;
                         WISERuntime.MainForm.Instance.UpdateLastMsg("\r\nUpgrade " + progCount.ToString() + "%.\r\n");
-                        Directory.Delete(szExtactDir, true);
+                        Directory.Delete(szExtractDir, true);
                     }
                 }
                 catch (Exception ex)
@@ -55,21 +55,21 @@ namespace WebBox.Actions
                     progCount += 1;
                     WISERuntime.MainForm.Instance.UpdateLastMsg("\r\nUpgrade " + progCount.ToString() + "%.\r\n");
                     DebugHelper.WriteLn("Delete szExtractDir Fail, retry moving..." + ex.Message);
-                    DeleteDirFiles(szExtactDir);
-                    try { Directory.Move(szExtactDir, Path.Combine(szParentPath, DateTime.Now.ToString("yyyyMMddHH")));
+                    DeleteDirFiles(szExtractDir);
+                    try { Directory.Move(szExtractDir, Path.Combine(szParentPath, DateTime.Now.ToString("yyyyMMddHH")));
                     } catch { }
                 }
 
-                string szExtactWISEDir = PathHelper.DefaultWISERoot + @"\WISE";
+                string szExtractWISEDir = PathHelper.DefaultWISERoot + @"\WISE";
 
                 try
                 {
                     //Delete Folder.
-                    if (Directory.Exists(szExtactWISEDir))
+                    if (Directory.Exists(szExtractWISEDir))
                     {
                         progCount += 1;
                         WISERuntime.MainForm.Instance.UpdateLastMsg("\r\nUpgrade " + progCount.ToString() + "%.\r\n");
-                        Directory.Delete(szExtactWISEDir, true);
+                        Directory.Delete(szExtractWISEDir, true);
                     }
                 }
                 catch (Exception ex)
@@ -77,11 +77,11 @@ namespace WebBox.Actions
                     progCount += 1;
                     WISERuntime.MainForm.Instance.UpdateLastMsg("\r\nUpgrade " + progCount.ToString() + "%.\r\n");
                     DebugHelper.WriteLn("Delete szExtractWISEDir Fail, retry moving..." + ex.Message);
-                    DeleteDirFiles(szExtactWISEDir);
+                    DeleteDirFiles(szExtractWISEDir);
                     try
                     {
                         string szMoveTo = Path.Combine(szParentPath, DateTime.Now.ToString("yyyyMMddHHmmss"));
-                        Directory.Move(szExtactWISEDir, szMoveTo);
+                        Directory.Move(szExtractWISEDir, szMoveTo);
                     }
                     catch { }
                 }
@@ -90,20 +90,20 @@ namespace WebBox.Actions
                 WISERuntime.MainForm.Instance.UpdateLastMsg("\r\nUpgrade " + progCount.ToString() + "%.\r\n");
 
                 ZipExtractor.InitProgress(progCount, 100 - progCount);
-                int zipRet = ZipExtractor.ExtractZipPackage(swZipBuf, szExtactDir, ZipExtractor.StatusMessage);
+                int zipRet = ZipExtractor.ExtractZipPackage(swZipBuf, szExtractDir, ZipExtractor.ModelName);
                 if (zipRet != 1)
                 {
                     SwUnZipResultStr = "UnZip new package Fail.";
                     SwUpdateUzDir = string.Empty;
 
-                    if (Directory.Exists(szExtactDir))
-                        Directory.Delete(szExtactDir, true);
+                    if (Directory.Exists(szExtractDir))
+                        Directory.Delete(szExtractDir, true);
                 }
                 else
                 {
 
                     SwUnZipResultStr = "UnZip new package OK.";
-                    SwUpdateUzDir = szExtactDir;
+                    SwUpdateUzDir = szExtractDir;
 
                     WISERuntime.MainForm.Instance.UpdateLastMsg("\r\nPress button \"Apply\" to upgrade device.");
                 }
@@ -115,8 +115,8 @@ namespace WebBox.Actions
                 SwUpdateUzDir = string.Empty;
                 try
                 {
-                    if (Directory.Exists(szExtactDir))
-                        Directory.Delete(szExtactDir, true);
+                    if (Directory.Exists(szExtractDir))
+                        Directory.Delete(szExtractDir, true);
                 }
                 catch { }
                 OnSwUnZipState = 2;
@@ -157,7 +157,7 @@ namespace WebBox.Actions
         {
             try
             {
-                string szParentPath = Path.GetDirectoryName(PathHelper.DefaultWISERoot);//C:\
+                string szParentPath = Path.GetDirectoryName(PathHelper.DefaultWISERoot);
                 if (Directory.Exists(szParentPath))
                 {
                     string[] dirs = Directory.GetDirectories(szParentPath, "WISE_*");

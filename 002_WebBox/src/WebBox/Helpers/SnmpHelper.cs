@@ -16,8 +16,8 @@ namespace WebBox.Helpers
         /// Name of the named event used to tell the agent to reload. The code that waits on it must
         /// open the same name, so the two must change together.
         /// </summary>
-        static private readonly string _ProcessMutex = "WISE_SnmpAgentX_PEVSDK"; // 20140325_C5+_SNMP_MIB;
-        static private IntPtr hMutex = IntPtr.Zero;
+        static private readonly string _ReloadEventName = "WISE_SnmpAgentX_PEVSDK"; // 20140325_C5+_SNMP_MIB;
+        static private IntPtr hReloadEvent = IntPtr.Zero;
         #region 20140325_C5+_SNMP_MIB
         /// <summary>
         /// Enterprise root that gets written to the registry as dotted text. For example, { 1, 3,
@@ -207,14 +207,14 @@ namespace WebBox.Helpers
         /// </summary>
         public static void ResetSnmpServices()
         {
-            if (hMutex == IntPtr.Zero)
+            if (hReloadEvent == IntPtr.Zero)
             {
-                hMutex = PMCWatchDog.EventHelper.CreateEvent(IntPtr.Zero, false, false, _ProcessMutex);
+                hReloadEvent = PMCWatchDog.EventHelper.CreateEvent(IntPtr.Zero, false, false, _ReloadEventName);
             }
-            if (hMutex != IntPtr.Zero)
+            if (hReloadEvent != IntPtr.Zero)
             {
-                PMCWatchDog.EventHelper.EventModify(hMutex, PMCWatchDog.EventHelper.EVENTType.SET);
-                PMCWatchDog.EventHelper.EventModify(hMutex, PMCWatchDog.EventHelper.EVENTType.RESET);
+                PMCWatchDog.EventHelper.EventModify(hReloadEvent, PMCWatchDog.EventHelper.EVENTType.SET);
+                PMCWatchDog.EventHelper.EventModify(hReloadEvent, PMCWatchDog.EventHelper.EVENTType.RESET);
             }
 
         }
@@ -488,9 +488,6 @@ namespace WebBox.Helpers
                     }
                     File.Move(srcPath, WISEDiscovery.SnmpAgentDllPath);
 
-                    string msg = string.Format("[{0}] Upgrade SNMP agent from V{1} to V{2}.",
-                            DateTime.Now.ToString("MM/dd-HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
-                            currentVersion != null ? currentVersion.ToString() : string.Empty, destVersion.ToString());
                     bResult = true;
                 }
             }
