@@ -119,9 +119,6 @@ namespace WebBox.Actions
                         Directory.Delete(szExtractDir, true);
                 }
                 catch { }
-                OnSwUnZipState = 2;
-                IsOnSwUpdate = false;
-                return -1;
             }
 
             OnSwUnZipState = 2;
